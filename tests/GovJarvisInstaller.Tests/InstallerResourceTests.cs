@@ -36,11 +36,12 @@ public class InstallerResourceTests
 
         using var appBaml = new MemoryStream();
         ((Stream)entries["app.baml"]!).CopyTo(appBaml);
+        var baml = appBaml.ToArray();
         foreach (var key in new[] { "AccentOrangeBrush", "GtaPrimaryButtonStyle", "GtaDangerButtonStyle" })
         {
             // BAML stores each key as a length-prefixed UTF-8 string
             var keyRecord = new[] { (byte)key.Length }.Concat(Encoding.UTF8.GetBytes(key)).ToArray();
-            Assert.True(appBaml.ToArray().AsSpan().IndexOf(keyRecord) >= 0, key);
+            Assert.True(baml.AsSpan().IndexOf(keyRecord) >= 0, key);
         }
     }
 }
