@@ -61,10 +61,10 @@ namespace GovJarvisInstaller
         {
             try
             {
-                var u = new Uri("pack://application:,,,/Assets/icon.png", UriKind.Absolute);
+                var iconUri = new Uri("pack://application:,,,/Assets/icon.png", UriKind.Absolute);
                 var bmp = new System.Windows.Media.Imaging.BitmapImage();
                 bmp.BeginInit();
-                bmp.UriSource = u;
+                bmp.UriSource = iconUri;
                 bmp.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
                 bmp.EndInit();
                 bmp.Freeze();
@@ -269,7 +269,7 @@ namespace GovJarvisInstaller
         {
             // При автообновлении встроенные параметры (ярлыки, автозапуск) пересчитываем
             // из текущего состояния, чтобы не создавать дублирующие элементы
-            var desktopCreated = File.Exists(InstallerConstants.GetStartMenuShortcutPath())
+            var startMenuShortcutExists = File.Exists(InstallerConstants.GetStartMenuShortcutPath())
                 || Directory.Exists(InstallerConstants.GetStartMenuFolderPath())
                 || File.Exists(InstallerConstants.GetLegacyStartMenuShortcutPath())
                 || Directory.Exists(InstallerConstants.GetLegacyStartMenuFolderPath());
@@ -278,7 +278,7 @@ namespace GovJarvisInstaller
 
             await RunInstallationCoreAsync(
                 installDir: installDir,
-                createStartMenuShortcut: desktopCreated,
+                createStartMenuShortcut: startMenuShortcutExists,
                 enableAutostart: autostartEnabled,
                 launchAfterInstall: true,
                 isAutoUpdate: true);

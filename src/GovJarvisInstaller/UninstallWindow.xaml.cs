@@ -241,7 +241,7 @@ public partial class UninstallWindow : Window
         try
         {
             int currentPid = Environment.ProcessId;
-            bool foundEscape = false;
+            bool anyProcessFound = false;
 
             foreach (string processName in processNames)
             {
@@ -254,7 +254,7 @@ public partial class UninstallWindow : Window
                             continue;
                         }
 
-                        foundEscape = true;
+                        anyProcessFound = true;
 
                         process.CloseMainWindow();
                         if (!process.WaitForExit(1500))
@@ -273,7 +273,7 @@ public partial class UninstallWindow : Window
                 }
             }
 
-            if (foundEscape)
+            if (anyProcessFound)
             {
                 Thread.Sleep(400);
             }
