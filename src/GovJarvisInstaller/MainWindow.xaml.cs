@@ -89,11 +89,11 @@ namespace GovJarvisInstaller
         {
             try
             {
-                using var key = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Run", false);
-                var val = key?.GetValue("VECTOR") as string;
+                using var key = Registry.CurrentUser.OpenSubKey(InstallerConstants.RunRegistryPath, false);
+                var val = key?.GetValue(InstallerConstants.AppName) as string;
                 if (!string.IsNullOrWhiteSpace(val)) return true;
                 // Проверяем legacy-ключ из предыдущей версии
-                var legacy = key?.GetValue("GOV Jarvis") as string;
+                var legacy = key?.GetValue(InstallerConstants.LegacyAppName) as string;
                 return !string.IsNullOrWhiteSpace(legacy);
             }
             catch
@@ -138,9 +138,9 @@ namespace GovJarvisInstaller
             {
                 var selected = dialog.FolderName.Trim();
                 // Если пользователь выбрал корень (например, C:\), безопасно добавляем VECTOR внутрь
-                if (!string.Equals(Path.GetFileName(selected.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)), "VECTOR", StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(Path.GetFileName(selected.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)), InstallerConstants.AppName, StringComparison.OrdinalIgnoreCase))
                 {
-                    selected = Path.Combine(selected, "VECTOR");
+                    selected = Path.Combine(selected, InstallerConstants.AppName);
                 }
                 InstallPathTextBox.Text = selected;
             }
@@ -301,8 +301,8 @@ namespace GovJarvisInstaller
             try
             {
                 var normalizedDir = Path.GetFullPath(installDir);
-                var mainExePath = Path.Combine(normalizedDir, "VECTOR.exe");
-                var uninstallerExePath = Path.Combine(normalizedDir, "Uninstall.exe");
+                var mainExePath = Path.Combine(normalizedDir, InstallerConstants.MainExeName);
+                var uninstallerExePath = Path.Combine(normalizedDir, InstallerConstants.UninstallerExeName);
 
                 // Остановить запущенные процессы VECTOR/GovJarvis ДО распаковки:
                 // при автообновлении это обязательное условие (иначе ExtractToFile
@@ -316,7 +316,7 @@ namespace GovJarvisInstaller
 
                 await Task.Run(async () =>
                 {
-                    using var payloadStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip")
+                    using var payloadStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(InstallerConstants.PayloadResourceName)
                         ?? throw new InvalidOperationException("В установочном файле отсутствует встроенный архив payload.zip. Пересоберите установщик через CI.");
 
                     using var archive = new ZipArchive(payloadStream, ZipArchiveMode.Read, leaveOpen: false);
@@ -382,7 +382,7 @@ namespace GovJarvisInstaller
                     shortcutPath: desktopShortcutPath,
                     targetExePath: mainExePath,
                     workingDirectory: normalizedDir,
-                    description: $"VECTOR — Экосистема инструментов для игроков и администрации GTA 5 RP");
+                    description: InstallerConstants.ShortcutDescription);
 
                 if (createStartMenuShortcut)
                 {
@@ -391,7 +391,7 @@ namespace GovJarvisInstaller
                         shortcutPath: startMenuShortcutPath,
                         targetExePath: mainExePath,
                         workingDirectory: normalizedDir,
-                        description: $"VECTOR — Экосистема инструментов для игроков и администрации GTA 5 RP");
+                        description: InstallerConstants.ShortcutDescription);
                 }
                 else
                 {
@@ -500,7 +500,7 @@ namespace GovJarvisInstaller
             // Цель: гарантированно освободить файлы в каталоге установки перед распаковкой.
             // Шаги: (1) корректно закрываем окна (CloseMainWindow → WM_CLOSE),
             // (2) ждём gracefulWaitMs, (3) убиваем оставшиеся процессы (Kill(true) = дерево).
-            var processNames = new[] { "VECTOR", "GOV Jarvis" };
+            var processNames = new[] { InstallerConstants.AppName, InstallerConstants.LegacyAppName };
             try
             {
                 int selfPid = Environment.ProcessId;
@@ -584,7 +584,7 @@ namespace GovJarvisInstaller
         {
             try
             {
-                var legacy = Path.Combine(installDir, "uninstall.cmd");
+                var legacy = Path.Combine(installDir, InstallerConstants.LegacyUninstallCmdName);
                 if (File.Exists(legacy))
                     File.Delete(legacy);
             }
@@ -595,7 +595,7 @@ namespace GovJarvisInstaller
         {
             try
             {
-                var legacy = Path.Combine(installDir, "GOV Jarvis.exe");
+                var legacy = Path.Combine(installDir, InstallerConstants.LegacyMainExeName);
                 if (File.Exists(legacy))
                     File.Delete(legacy);
             }
@@ -627,21 +627,21 @@ namespace GovJarvisInstaller
         {
             try
             {
-                using var key = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Run", writable: true)
-                               ?? Registry.CurrentUser.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Run");
+                using var key = Registry.CurrentUser.OpenSubKey(InstallerConstants.RunRegistryPath, writable: true)
+                               ?? Registry.CurrentUser.CreateSubKey(InstallerConstants.RunRegistryPath);
                 if (key == null)
                     return;
 
                 // Удаляем запись по старому имени "GOV Jarvis", если осталась от прошлой версии
-                key.DeleteValue("GOV Jarvis", throwOnMissingValue: false);
+                key.DeleteValue(InstallerConstants.LegacyAppName, throwOnMissingValue: false);
 
                 if (enable)
                 {
-                    key.SetValue("VECTOR", $"\"{exePath}\"");
+                    key.SetValue(InstallerConstants.AppName, $"\"{exePath}\"");
                 }
                 else
                 {
-                    key.DeleteValue("VECTOR", throwOnMissingValue: false);
+                    key.DeleteValue(InstallerConstants.AppName, throwOnMissingValue: false);
                 }
             }
             catch { }
@@ -651,12 +651,12 @@ namespace GovJarvisInstaller
         {
             try
             {
-                using var uninstallKey = Registry.CurrentUser.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\GOVJarvis");
+                using var uninstallKey = Registry.CurrentUser.CreateSubKey(InstallerConstants.UninstallRegistryPath);
                 if (uninstallKey == null)
                     return;
 
-                uninstallKey.SetValue("DisplayName", "VECTOR");
-                uninstallKey.SetValue("DisplayVersion", "3.5.3");
+                uninstallKey.SetValue("DisplayName", InstallerConstants.AppName);
+                uninstallKey.SetValue("DisplayVersion", InstallerConstants.AppVersion);
                 uninstallKey.SetValue("Publisher", "VECTOR");
                 uninstallKey.SetValue("InstallLocation", installDir);
                 uninstallKey.SetValue("DisplayIcon", $"\"{mainExePath}\"");

@@ -237,7 +237,7 @@ public partial class UninstallWindow : Window
 
     private static void StopRunningAppProcesses()
     {
-        string[] processNames = { "VECTOR", "GOV Jarvis" };
+        string[] processNames = { InstallerConstants.AppName, InstallerConstants.LegacyAppName };
         try
         {
             int currentPid = Environment.ProcessId;
@@ -313,11 +313,11 @@ public partial class UninstallWindow : Window
         try
         {
             using var runKey = Registry.CurrentUser.OpenSubKey(
-                @"Software\Microsoft\Windows\CurrentVersion\Run",
+                InstallerConstants.RunRegistryPath,
                 true);
 
-            runKey?.DeleteValue("VECTOR", false);
-            runKey?.DeleteValue("GOV Jarvis", false);
+            runKey?.DeleteValue(InstallerConstants.AppName, false);
+            runKey?.DeleteValue(InstallerConstants.LegacyAppName, false);
         }
         catch
         {
@@ -325,7 +325,7 @@ public partial class UninstallWindow : Window
 
         try
         {
-            Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\GOVJarvis", false);
+            Registry.CurrentUser.DeleteSubKeyTree(InstallerConstants.UninstallRegistryPath, false);
         }
         catch
         {
@@ -375,9 +375,9 @@ public partial class UninstallWindow : Window
         }
 
         // It must contain at least one of our installation executables
-        string vectorExe = Path.Combine(fullPath, "VECTOR.exe");
-        string legacyGovExe = Path.Combine(fullPath, "GOV Jarvis.exe");
-        string uninstallerExe = Path.Combine(fullPath, "Uninstall.exe");
+        string vectorExe = Path.Combine(fullPath, InstallerConstants.MainExeName);
+        string legacyGovExe = Path.Combine(fullPath, InstallerConstants.LegacyMainExeName);
+        string uninstallerExe = Path.Combine(fullPath, InstallerConstants.UninstallerExeName);
 
         return File.Exists(vectorExe) || File.Exists(legacyGovExe) || File.Exists(uninstallerExe);
     }
