@@ -20,12 +20,12 @@ namespace GovJarvisInstaller
     public partial class MainWindow : Window
     {
         private readonly bool _isUpdateMode;
-        private readonly string _updateInstallDir;
+        private readonly string? _updateInstallDir;
         private bool _isInstalling;
         private bool _installFinished;
         private int _currentStep = 1;
 
-        public MainWindow(string updateInstallDir = null)
+        public MainWindow(string? updateInstallDir = null)
         {
             InitializeComponent();
             LoadBrandedIconsSafe();
@@ -250,7 +250,7 @@ namespace GovJarvisInstaller
             }
         }
 
-        private Task UpdateProgressUiAsync(double percent, string stage, string subText = null)
+        private Task UpdateProgressUiAsync(double percent, string stage, string? subText = null)
         {
             return Dispatcher.InvokeAsync(() =>
             {
