@@ -1,18 +1,13 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Reflection;
-using System.Security;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Interop;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
 using Microsoft.Win32;
 
 namespace GovJarvisInstaller
@@ -123,7 +118,7 @@ namespace GovJarvisInstaller
 
         private void BrowseFolderButton_Click(object sender, RoutedEventArgs e)
         {
-            var dialog = new Microsoft.Win32.OpenFolderDialog
+            var dialog = new OpenFolderDialog
             {
                 Title = "Выберите папку установки VECTOR",
                 Multiselect = false
@@ -431,7 +426,7 @@ namespace GovJarvisInstaller
 
                     if (isAutoUpdate)
                     {
-                        System.Windows.Application.Current.Shutdown(0);
+                        Application.Current.Shutdown(0);
                     }
                     else
                     {
